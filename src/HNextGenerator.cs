@@ -333,7 +333,7 @@ namespace Zalnovel.Tools.HCL
         param = param.Substring(0, param.Length - 7);
         temp2 = GenerateGetArgument(message, param);
         temp2 += "  length\n";
-        // This records FCounter as the slot, but no peek is emitted on this path.
+        temp2 += $"  peek\t${$"{FCounter:D2}"}\n";
         FIndex.Add(key, FCounter);
         FCounter++;
         return temp2;
@@ -485,9 +485,10 @@ namespace Zalnovel.Tools.HCL
               pops += GenerateGetArgument("$00", "SourceId");
               pops = pops + Convert(va.KeyValue);
               pops += "  eq\t2\n";
+              int next = FindNextSectionLabelOnSourceFilter(counter, verify, va);
               pops +=
-                $"  njump\tl{FindNextSectionLabelOnSourceFilter(counter, verify, va):D2}\n";
-              endLabelPosition = Math.Max(endLabelPosition, counter);
+                $"  njump\tl{next:D2}\n";
+              endLabelPosition = Math.Max(endLabelPosition, next);
               sourceFilter = va.KeyValue;
               FStoredBeforeJump = 0;
               FBorder = FIndexCopy.Count;
@@ -503,9 +504,10 @@ namespace Zalnovel.Tools.HCL
                   pops += GenerateGetArgument("$00", "Generation");
                   pops += Convert(item.KeyValue);
                   pops += "  eq\t2\n";
+                  int next = FindNextSectionLabelOnSourceFilter(counter, verify, va);
                   pops +=
-                    $"  njump\tl{FindNextSectionLabelOnSourceFilter(counter, verify, va):D2}\n";
-                  endLabelPosition = Math.Max(endLabelPosition, counter);
+                    $"  njump\tl{next:D2}\n";
+                  endLabelPosition = Math.Max(endLabelPosition, next);
                   FStoredBeforeJump = 0;
                   FBorder = FIndexCopy.Count;
                 }
@@ -611,7 +613,7 @@ namespace Zalnovel.Tools.HCL
       {
         if (section.KeyValue == "*")
           return counter;
-        for (int i = counter + 1; i < verify.Nodes.Count; i++)
+        for (int i = counter; i < verify.Nodes.Count; i++)
         {
           if (verify.Nodes[i].KeyValue != section.KeyValue)
             return i;
