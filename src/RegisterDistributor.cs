@@ -9,17 +9,13 @@ namespace Zalnovel.Tools.HCL
   public class RegisterDistributor
   {
     private readonly Dictionary<string, int> FIndexes = new Dictionary<string, int>();
-    private int FNext = 0;
 
     public int GetRegisterIndex(string name)
     {
       int res;
       if (FIndexes.TryGetValue(name, out res))
         return res;
-      if (FNext == 25)
-        FNext = 27;
-      res = FNext;
-      FNext++;
+      res = FIndexes.Count < 25 ? FIndexes.Count : FIndexes.Count + 2;
       FIndexes.Add(name, res);
       return res;
     }
