@@ -1214,9 +1214,11 @@ namespace Zalnovel.Tools.HCL
       {
         int pos = idx.IndexOf("-", StringComparison.InvariantCulture);
         var lefttm = idx.Substring(0, pos);
-        code = code + $"  peek\t${$"{FCounter:D2}"}\n";
+        int vector = FCounter;
+        FCounter++;
+        code = code + $"  peek\t${vector:D2}\n";
         code = code + Convert(idx.Substring(pos + 1));
-        code = code + $"  push\t${$"{FCounter:D2}"}\n";
+        code = code + $"  push\t${vector:D2}\n";
         if (lefttm == "Length")
         {
           code += "  length\n";
@@ -1233,9 +1235,11 @@ namespace Zalnovel.Tools.HCL
       {
         int pos = idx.IndexOf("+", StringComparison.InvariantCulture);
         var lefttm = idx.Substring(0, pos);
-        code = code + $"  peek\t${$"{FCounter:D2}"}\n";
+        int vector = FCounter;
+        FCounter++;
+        code = code + $"  peek\t${vector:D2}\n";
         code = code + Convert(idx.Substring(pos + 1));
-        code = code + $"  push\t${$"{FCounter:D2}"}\n";
+        code = code + $"  push\t${vector:D2}\n";
         if (lefttm == "Length")
         {
           code = code + "  length\n";
@@ -1258,13 +1262,15 @@ namespace Zalnovel.Tools.HCL
     /// </summary>
     private static string GenerateOneOfCheck(IList<string> values)
     {
-      string code = $"  pop\t${FCounter:D2}\n";
+      int saved = FCounter;
+      FCounter++;
+      string code = $"  pop\t${saved:D2}\n";
 
       int i = FOneOfLabels;
       foreach (string l in values)
       {
         code += $"lO{$"{FOneOfLabels:D2}:"}\n";
-        code += $"  push\t${FCounter:D2}\n";
+        code += $"  push\t${saved:D2}\n";
         code = code + Convert(l);
         code = code + "  eq\t2\n";
         code = code + $"  cjump\tlO{(i + values.Count):D2}\n";
@@ -1276,7 +1282,6 @@ namespace Zalnovel.Tools.HCL
       code += $"  lds\tTrue\n";
       code += $"lO{$"{FOneOfLabels + 1:D2}:"}\n";
       FOneOfLabels = FOneOfLabels + 2;
-      FCounter++;
       return code;
     }
 
@@ -1286,8 +1291,10 @@ namespace Zalnovel.Tools.HCL
     /// </summary>
     private static string GenerateRangeCheck(string l1, string u1, string l2, string u2)
     {
-      string register = "";
-      string code = GenerateRangeCheck(l1, u1, ref register);
+      string register = $"{FCounter:D2}";
+      FCounter++;
+      string code = $"  pop\t${register}\n";
+      code += GenerateRangeCheck(l1, u1, ref register);
       code += $"  cjump\tlrs{FRangeCheckLabels:D2}\n";
       code += GenerateRangeCheck(l2, u2, ref register);
       code += $"  jump\tlrs{(FRangeCheckLabels + 1):D2}\n";
@@ -1304,7 +1311,7 @@ namespace Zalnovel.Tools.HCL
     /// </summary>
     private static string GenerateRangeCheck(string l, string u, ref string register)
     {
-      string code = "";
+      string code = string.IsNullOrEmpty(register) ? "" : $"  push\t${register}\n";
       if (u == "..)" || u == "..]")
       {
         code = code + Convert(l.Substring(1));
@@ -1328,8 +1335,6 @@ namespace Zalnovel.Tools.HCL
           FCounter++;
           code += $"  peek\t${register}\n";
         }
-        else
-          code += $"  push\t${register}\n";
         code = code + Convert(l.Substring(1));
 
         if (l.StartsWith("["))

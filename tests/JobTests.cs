@@ -55,6 +55,9 @@ namespace Zalnovel.Tools.HCL.Tests
         "      S : -\n" +
         "        ?event.A : <L: 1, 2>\n" +
         "        ?event.B : <M: [1, 5), [7, 9]>\n" +
+        "        ?event.K : <L: ?event.N, 3>\n" +
+        "        ?event.D : <M: [10, ..), (1, 2)>\n" +
+        "        ?event.Data[Length-?event.Off] : 5\n" +
         "        Set\n" +
         "          #C : <System.X: 1, <Calc: #C>>\n" +
         "          #D : <W: separator>\n", ":");
@@ -64,9 +67,17 @@ namespace Zalnovel.Tools.HCL.Tests
         "lONN:\n  push\t$02\n  lds\t2\n  eq\t2\n  cjump\tlONN\n" +
         "  lds\tFalse\n  jump\tlONN\nlONN:\n  lds\tTrue\nlONN:\n  njump\tl01\n", asm);
       Assert.Contains(
-        "  peek\t$03\n  peek\t$04\n  lds\t1\n  ge\n  push\t$04\n  lds\t5\n  ls\n  mul\t2\n" +
+        "  peek\t$03\n  pop\t$04\n  push\t$04\n  lds\t1\n  ge\n  push\t$04\n  lds\t5\n  ls\n  mul\t2\n" +
         "  cjump\tlrsNN\n  push\t$04\n  lds\t7\n  ge\n  push\t$04\n  lds\t9\n  le\n  mul\t2\n" +
         "  jump\tlrsNN\nlrsNN:\n  lds\ttrue\nlrsNN:\n  njump\tl01\n", asm);
+      // Values that checks and index expressions save keep their slots through nested reads.
+      Assert.Contains(
+        "  peek\t$05\n  pop\t$06\nlONN:\n  push\t$06\n  push\t$00\n  lds\t\"N\"\n  get\n  peek\t$07\n" +
+        "  eq\t2\n  cjump\tlONN\nlONN:\n  push\t$06\n  lds\t3\n", asm);
+      Assert.Contains(
+        "  peek\t$08\n  pop\t$09\n  push\t$09\n  lds\t10\n  ge\n  cjump\tlrsNN\n  push\t$09\n  lds\t1\n", asm);
+      Assert.Contains(
+        "  peek\t$10\n  peek\t$11\n  push\t$00\n  lds\t\"Off\"\n  get\n  peek\t$12\n  push\t$11\n  length\n", asm);
       Assert.Contains(
         "  push\t#00\n  call\tM.Calc\n  lds\t1\n  scall\tSystem.X\n  pop\t#00\n" +
         "  lds\t\":\"\n  pop\t#01\n", asm);
