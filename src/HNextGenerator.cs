@@ -466,7 +466,7 @@ namespace Zalnovel.Tools.HCL
                     if (!IsVerificator(arg.KeyValue))
                       pops += "  eq\t2\n";
                     pops +=
-                      $"  njump\tl{FindNextSectionLabelMode2(counter, verify, arg):D2}\n";
+                      $"  njump\tl{FindNextSectionLabelOnConditions(counter, verify, arg):D2}\n";
                     FStoredBeforeJump = 0;
                     FBorder = FIndexCopy.Count;
                   }
@@ -627,7 +627,7 @@ namespace Zalnovel.Tools.HCL
     /// Finds the first later "-" section whose conditions are not ruled out by the conditions
     /// already known to be true before the one that failed. Any non-"-" section always qualifies.
     /// </summary>
-    private int FindNextSectionLabelMode2(int counter, MetaTextLine verify, MetaTextLine cond)
+    private int FindNextSectionLabelOnConditions(int counter, MetaTextLine verify, MetaTextLine cond)
     {
       // constructing known set
       var known = new Dictionary<string, string>();
@@ -647,7 +647,7 @@ namespace Zalnovel.Tools.HCL
           {
             if (!H.IsKeyword(arg.Key))
             {
-              invalidated = IsInvalidated2(arg, known);
+              invalidated = IsConditionInvalidated(arg, known);
               if (invalidated)
               {
                 break;
@@ -674,7 +674,7 @@ namespace Zalnovel.Tools.HCL
       return new Tuple<string, string>(l.Key, l.KeyValue);
     }
 
-    private bool IsInvalidated2(MetaTextLine l, Dictionary<string, string> known)
+    private bool IsConditionInvalidated(MetaTextLine l, Dictionary<string, string> known)
     {
       var conditionParams = UnpackCondition(l);
 
