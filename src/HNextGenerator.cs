@@ -318,7 +318,7 @@ namespace Zalnovel.Tools.HCL
       {
         // A cached read only pushes the slot. This is valid only while the path that filled the
         // slot is still the one executing.
-        return $"  push\t${$"{reg:D2}"}\n";
+        return $"  push\t${reg:D2}\n";
       }
       string temp2;
       // SourceId and Generation map to the built-in parameter ids -2 and -4.
@@ -333,7 +333,7 @@ namespace Zalnovel.Tools.HCL
         param = param.Substring(0, param.Length - 7);
         temp2 = GenerateGetArgument(message, param);
         temp2 += "  length\n";
-        temp2 += $"  peek\t${$"{FCounter:D2}"}\n";
+        temp2 += $"  peek\t${FCounter:D2}\n";
         FIndex.Add(key, FCounter);
         FCounter++;
         return temp2;
@@ -348,7 +348,7 @@ namespace Zalnovel.Tools.HCL
         temp2 = GenerateGetArgument(message, param);
         temp2 += GenerateExpression(idx);
         temp2 += "  get\n";
-        temp2 += $"  peek\t${$"{FCounter:D2}"}\n";
+        temp2 += $"  peek\t${FCounter:D2}\n";
         FIndex.Add(key, FCounter);
         FCounter++;
         return temp2;
@@ -356,7 +356,7 @@ namespace Zalnovel.Tools.HCL
       string temp = $"  push\t{message}\n";
       temp += $"  lds\t{MessageParamToAsm(param)}\n";
       temp += "  get\n";
-      temp += $"  peek\t${$"{FCounter:D2}"}\n";
+      temp += $"  peek\t${FCounter:D2}\n";
       FIndex.Add(key, FCounter);
       // Copies the entry only while the index is still below the prologue border plus any reads
       // allowed before the next jump.
@@ -414,7 +414,7 @@ namespace Zalnovel.Tools.HCL
         string sourceFilter = "hclhcl";
         foreach (MetaTextLine va in verify.Nodes)
         {
-          pops += $"l{$"{counter:D2}:"}\n";
+          pops += $"l{counter:D2}:\n";
           counter++;
           Dictionary<string, string> registers = new Dictionary<string, string>();
           // Drops cache entries created by earlier sections, whose code may not have run on this
@@ -517,10 +517,10 @@ namespace Zalnovel.Tools.HCL
                   var rname = arg.QueryNode("SetTo");
                   if (rname != null)
                   {
-                    pops += $"  peek\t${$"{FCounter:D2}"}\n";
+                    pops += $"  peek\t${FCounter:D2}\n";
                     // Captured values are kept in temporary slots and copied to their target after
                     // all conditions pass, so a failed section never overwrites a register.
-                    registers.Add($"${$"{FCounter:D2}"}", rname.KeyValue);
+                    registers.Add($"${FCounter:D2}", rname.KeyValue);
                     FCounter++;
                   }
                   if (arg.KeyValue == "")
@@ -558,7 +558,7 @@ namespace Zalnovel.Tools.HCL
         }
         // The label after the last section is the target for "no section matched". It ends the
         // handler, unless a fall-through reaches it only through jumps that end elsewhere.
-        pops += $"l{$"{counter.ToString().PadLeft(2, '0')}:"}\n";
+        pops += $"l{counter:D2}:\n";
         if (verify.Nodes.Count == 0 || endLabelPosition == counter)
           pops += "  end\n";
       }
@@ -1269,7 +1269,7 @@ namespace Zalnovel.Tools.HCL
       int i = FOneOfLabels;
       foreach (string l in values)
       {
-        code += $"lO{$"{FOneOfLabels:D2}:"}\n";
+        code += $"lO{FOneOfLabels:D2}:\n";
         code += $"  push\t${saved:D2}\n";
         code = code + Convert(l);
         code = code + "  eq\t2\n";
@@ -1278,9 +1278,9 @@ namespace Zalnovel.Tools.HCL
       }
       code = code + "  lds\tFalse\n";
       code = code + $"  jump\tlO{(FOneOfLabels + 1):D2}\n";
-      code += $"lO{$"{FOneOfLabels:D2}:"}\n";
+      code += $"lO{FOneOfLabels:D2}:\n";
       code += $"  lds\tTrue\n";
-      code += $"lO{$"{FOneOfLabels + 1:D2}:"}\n";
+      code += $"lO{FOneOfLabels + 1:D2}:\n";
       FOneOfLabels = FOneOfLabels + 2;
       return code;
     }
@@ -1298,9 +1298,9 @@ namespace Zalnovel.Tools.HCL
       code += $"  cjump\tlrs{FRangeCheckLabels:D2}\n";
       code += GenerateRangeCheck(l2, u2, ref register);
       code += $"  jump\tlrs{(FRangeCheckLabels + 1):D2}\n";
-      code += $"lrs{$"{FRangeCheckLabels:D2}:"}\n";
+      code += $"lrs{FRangeCheckLabels:D2}:\n";
       code += $"  lds\ttrue\n";
-      code += $"lrs{$"{FRangeCheckLabels + 1:D2}:"}\n";
+      code += $"lrs{FRangeCheckLabels + 1:D2}:\n";
       FRangeCheckLabels = FRangeCheckLabels + 2;
       return code;
     }
