@@ -320,7 +320,7 @@ namespace Zalnovel.Tools.HCL
         // slot is still the one executing.
         return $"  push\t${reg:D2}\n";
       }
-      string temp2;
+      string code;
       // SourceId and Generation map to the built-in parameter ids -2 and -4.
       if (param == "SourceId")
         param = "-2";
@@ -331,12 +331,12 @@ namespace Zalnovel.Tools.HCL
         // Strips ".Length" (7 characters). For example, "Data.Length" reads Data and then applies
         // length, and the length gets its own cache entry.
         param = param.Substring(0, param.Length - 7);
-        temp2 = GenerateGetArgument(message, param);
-        temp2 += "  length\n";
-        temp2 += $"  peek\t${FCounter:D2}\n";
+        code = GenerateGetArgument(message, param);
+        code += "  length\n";
+        code += $"  peek\t${FCounter:D2}\n";
         FIndex.Add(key, FCounter);
         FCounter++;
-        return temp2;
+        return code;
       }
       if (H.IsIndexAccessExpression(param))
       {
@@ -345,25 +345,25 @@ namespace Zalnovel.Tools.HCL
         // be "]".
         string idx = param.Substring(pos + 1, param.Length - pos - 2);
         param = param.Substring(0, pos);
-        temp2 = GenerateGetArgument(message, param);
-        temp2 += GenerateExpression(idx);
-        temp2 += "  get\n";
-        temp2 += $"  peek\t${FCounter:D2}\n";
+        code = GenerateGetArgument(message, param);
+        code += GenerateExpression(idx);
+        code += "  get\n";
+        code += $"  peek\t${FCounter:D2}\n";
         FIndex.Add(key, FCounter);
         FCounter++;
-        return temp2;
+        return code;
       }
-      string temp = $"  push\t{message}\n";
-      temp += $"  lds\t{MessageParamToAsm(param)}\n";
-      temp += "  get\n";
-      temp += $"  peek\t${FCounter:D2}\n";
+      code = $"  push\t{message}\n";
+      code += $"  lds\t{MessageParamToAsm(param)}\n";
+      code += "  get\n";
+      code += $"  peek\t${FCounter:D2}\n";
       FIndex.Add(key, FCounter);
       // Copies the entry only while the index is still below the prologue border plus any reads
       // allowed before the next jump.
       if (FIndexCopy.Count < FBorder + FStoredBeforeJump)
         FIndexCopy.Add(key, FCounter);
       FCounter++;
-      return temp;
+      return code;
     }
 
     /// <summary>
@@ -446,13 +446,13 @@ namespace Zalnovel.Tools.HCL
                   pops = pops + Convert(arg.Key);
                   if (arg.KeyValue == "")
                     arg.KeyValue = "null";
-                  var @return = arg.QueryNode("SetTo");
-                  if (@return != null)
+                  var setTo = arg.QueryNode("SetTo");
+                  if (setTo != null)
                   {
-                    pops += $"  pop\t{ConvertRegisterName(@return.KeyValue)}\n";
+                    pops += $"  pop\t{ConvertRegisterName(setTo.KeyValue)}\n";
                     // The pop then push stores the value in the register while leaving it on the
                     // stack for the comparison.
-                    pops += $"  push\t{ConvertRegisterName(@return.KeyValue)}\n";
+                    pops += $"  push\t{ConvertRegisterName(setTo.KeyValue)}\n";
                   }
                   if (arg.KeyValue != "*")
                   {
@@ -893,19 +893,19 @@ namespace Zalnovel.Tools.HCL
       }
       if (data.EndsWith(".Length"))
       {
-        string value1 = Convert(data.Substring(0, data.Length - 7));
-        value1 += "  length\n";
-        return value1;
+        string code = Convert(data.Substring(0, data.Length - 7));
+        code += "  length\n";
+        return code;
       }
       if (H.IsIndexAccessExpression(data))
       {
         int pos = data.IndexOf("[", StringComparison.Ordinal);
         string idx = data.Substring(pos + 1, data.Length - pos - 2);
         data = data.Substring(0, pos);
-        string value1 = Convert(data);
-        value1 += GenerateExpression(idx);
-        value1 += "  get\n";
-        return value1;
+        string code = Convert(data);
+        code += GenerateExpression(idx);
+        code += "  get\n";
+        return code;
       }
       if (data.StartsWith("?event."))
       {
@@ -930,8 +930,7 @@ namespace Zalnovel.Tools.HCL
         var fc = H.ParseFunctionCall(data);
         if (fc != null)
         {
-          var funcName = fc.Function;
-          switch (funcName)
+          switch (fc.Function)
           {
             case "And":
               string codeAnd = "";
@@ -1213,19 +1212,19 @@ namespace Zalnovel.Tools.HCL
       if (idx.Contains("-"))
       {
         int pos = idx.IndexOf("-", StringComparison.InvariantCulture);
-        var lefttm = idx.Substring(0, pos);
+        var left = idx.Substring(0, pos);
         int vector = FCounter;
         FCounter++;
         code = code + $"  peek\t${vector:D2}\n";
         code = code + Convert(idx.Substring(pos + 1));
         code = code + $"  push\t${vector:D2}\n";
-        if (lefttm == "Length")
+        if (left == "Length")
         {
           code += "  length\n";
         }
         else
         {
-          code = code + Convert(lefttm);
+          code = code + Convert(left);
           code += "  get\n";
         }
         code = code + "  sub\t2\n";
@@ -1234,19 +1233,19 @@ namespace Zalnovel.Tools.HCL
       if (idx.Contains("+"))
       {
         int pos = idx.IndexOf("+", StringComparison.InvariantCulture);
-        var lefttm = idx.Substring(0, pos);
+        var left = idx.Substring(0, pos);
         int vector = FCounter;
         FCounter++;
         code = code + $"  peek\t${vector:D2}\n";
         code = code + Convert(idx.Substring(pos + 1));
         code = code + $"  push\t${vector:D2}\n";
-        if (lefttm == "Length")
+        if (left == "Length")
         {
           code = code + "  length\n";
         }
         else
         {
-          code = code + Convert(lefttm);
+          code = code + Convert(left);
           code += "  get\n";
         }
         code = code + "  add\t2\n";
