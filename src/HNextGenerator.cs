@@ -1018,24 +1018,24 @@ namespace Zalnovel.Tools.HCL
               }
               return codeI;
             case "J":
-              string codeO = "";
+              string codeAppend = "";
               foreach (string l in fc.Arguments)
-                codeO = Convert(l) + codeO;
-              codeO = codeO + $"  append\t{fc.Arguments.Count}\n";
-              return codeO;
+                codeAppend = Convert(l) + codeAppend;
+              codeAppend = codeAppend + $"  append\t{fc.Arguments.Count}\n";
+              return codeAppend;
             case "K":
-              string codeC = "";
+              string codeToBytes = "";
               foreach (string l in fc.Arguments)
-                codeC = Convert(l) + codeC;
-              codeC = codeC + $"  tobytes\t{fc.Arguments.Count}\n";
-              return codeC;
+                codeToBytes = Convert(l) + codeToBytes;
+              codeToBytes = codeToBytes + $"  tobytes\t{fc.Arguments.Count}\n";
+              return codeToBytes;
             case "L":
               return GenerateOneOfCheck(fc.Arguments);
             case "M":
               if (fc.Arguments.Count == 2)
               {
-                string code1 = "";
-                return GenerateRangeCheck(fc.Arguments[0], fc.Arguments[1], ref code1);
+                string register = "";
+                return GenerateRangeCheck(fc.Arguments[0], fc.Arguments[1], ref register);
               }
               if (fc.Arguments.Count == 4)
               {
@@ -1055,15 +1055,15 @@ namespace Zalnovel.Tools.HCL
               codeM = codeM + $"  mod\t{fc.Arguments.Count}\n";
               return codeM;
             case "T":
-              string codeHti = "";
+              string codeToHex = "";
               foreach (string l in fc.Arguments)
-                codeHti = Convert(l) + codeHti;
-              codeHti = codeHti + $"  tohex\t{fc.Arguments.Count}\n";
-              return codeHti;
+                codeToHex = Convert(l) + codeToHex;
+              codeToHex = codeToHex + $"  tohex\t{fc.Arguments.Count}\n";
+              return codeToHex;
             case "U":
-              string code9 = Convert(fc.Arguments[0]);
-              code9 = code9 + "  toint\n";
-              return code9;
+              string codeToInt = Convert(fc.Arguments[0]);
+              codeToInt = codeToInt + "  toint\n";
+              return codeToInt;
             case "Y":
               string codeLhs = "";
               foreach (string l in fc.Arguments)
@@ -1095,22 +1095,22 @@ namespace Zalnovel.Tools.HCL
               codeE = codeE + "  event\n";
               return codeE;
             case "e":
-              string code2 = Convert(fc.Arguments[0]);
+              string codeToBcd = Convert(fc.Arguments[0]);
               if (fc.Arguments.Count > 1)
-                code2 = code2 + $"  tobcd\t{fc.Arguments[1]}\n";
+                codeToBcd = codeToBcd + $"  tobcd\t{fc.Arguments[1]}\n";
               else
-                code2 = code2 + "  tobcd\t6\n";
-              return code2;
+                codeToBcd = codeToBcd + "  tobcd\t6\n";
+              return codeToBcd;
             case "c":
-              string code3 = Convert(fc.Arguments[0]);
-              code3 = code3 + "  not\n";
-              return code3;
+              string codeNot = Convert(fc.Arguments[0]);
+              codeNot = codeNot + "  not\n";
+              return codeNot;
             case "d":
-              string code4 = "";
+              string codeBcdToInt = "";
               foreach (string l in fc.Arguments)
-                code4 = Convert(l) + code4;
-              code4 += "  scall\tSystem.Emv.BcdToInt\n";
-              return code4;
+                codeBcdToInt = Convert(l) + codeBcdToInt;
+              codeBcdToInt += "  scall\tSystem.Emv.BcdToInt\n";
+              return codeBcdToInt;
             case "g":
               if (fc.Arguments.Count == 3)
               {
@@ -1121,58 +1121,58 @@ namespace Zalnovel.Tools.HCL
               }
               return $"lambda{fc.Function}!\n";
             case "l":
-              string code5 = "";
+              string codePanCrc = "";
               foreach (string l in fc.Arguments)
-                code5 = Convert(l) + code5;
-              code5 += "  scall\tSystem.Emv.GetPanCrc\n";
-              return code5;
+                codePanCrc = Convert(l) + codePanCrc;
+              codePanCrc += "  scall\tSystem.Emv.GetPanCrc\n";
+              return codePanCrc;
             case "m":
-              string code6 = "";
+              string codeMul = "";
               foreach (string l in fc.Arguments)
-                code6 = Convert(l) + code6;
-              code6 = code6 + $"  mul\t{fc.Arguments.Count}\n";
-              return code6;
+                codeMul = Convert(l) + codeMul;
+              codeMul = codeMul + $"  mul\t{fc.Arguments.Count}\n";
+              return codeMul;
             case "n":
-              string code7 = "";
+              string codeMap = "";
               foreach (string l in fc.Arguments)
               {
                 int i = l.IndexOf("=", StringComparison.Ordinal);
                 string key = l.Substring(0, i).Trim();
                 string val = l.Substring(i + 1).Trim();
-                code7 = ConvertMakeByteVectorMapItem(key, val) + code7;
+                codeMap = ConvertMakeByteVectorMapItem(key, val) + codeMap;
               }
               // Each "key=value" pair pushes two items, so three pairs give toarray 6.
-              code7 = code7 + $"  toarray\t{fc.Arguments.Count * 2}\n";
-              return code7;
+              codeMap = codeMap + $"  toarray\t{fc.Arguments.Count * 2}\n";
+              return codeMap;
             case "o":
-              string code8 = "";
+              string codeArray = "";
               foreach (string l in fc.Arguments)
-                code8 = Convert(l) + code8;
-              code8 = code8 + $"  toarray\t{fc.Arguments.Count}\n";
-              return code8;
+                codeArray = Convert(l) + codeArray;
+              codeArray = codeArray + $"  toarray\t{fc.Arguments.Count}\n";
+              return codeArray;
             case "u":
-              string code10 = "";
+              string codeEnumItem = "";
               foreach (string l in fc.Arguments)
-                code10 = Convert(l) + code10;
-              code10 = code10 + "  reflect\tenumitem\n";
-              return code10;
+                codeEnumItem = Convert(l) + codeEnumItem;
+              codeEnumItem = codeEnumItem + "  reflect\tenumitem\n";
+              return codeEnumItem;
           }
-          string code1000 = "";
+          string codeCall = "";
           foreach (string l in fc.Arguments)
-            code1000 = Convert(l) + code1000;
+            codeCall = Convert(l) + codeCall;
 
           // Unknown lambdas become calls. Names without a dot are qualified with the current
           // machine namespace.
           if (fc.Function.StartsWith("System."))
-            code1000 += $"  scall\t{fc.Function}\n";
+            codeCall += $"  scall\t{fc.Function}\n";
           else
           {
             if (fc.Function.IndexOf(".") > 0)
-                code1000 += $"  call\t{fc.Function}\n";
+                codeCall += $"  call\t{fc.Function}\n";
             else
-              code1000 += $"  call\t{FMachineNamespace}.{fc.Function}\n";
+              codeCall += $"  call\t{FMachineNamespace}.{fc.Function}\n";
               }
-          return code1000;
+          return codeCall;
         }
         return "lambda!\n";
       }
