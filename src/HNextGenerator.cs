@@ -385,8 +385,8 @@ namespace Zalnovel.Tools.HCL
       string code = "";
       FCounter++;
       string pops = $"  pop\t$00\n";
-      // The large border keeps every prologue read in FIndexCopy. Line 313 then fixes the border
-      // at the prologue size.
+      // The large border keeps every prologue read in FIndexCopy. After GenerateSet the border is
+      // fixed at the prologue size.
       FBorder = 1000;
       GenerateStore(handler, ref pops);
       MetaTextLine store = handler.QueryNode("Store");
